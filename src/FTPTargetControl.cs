@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.IO;
 
-using System.Net.FtpClient;
+using FluentFTP;
 
 namespace Restreamer
 {

@@ -321,8 +321,8 @@ namespace Restreamer
 
         private void CheckConnected()
         {
-            // This reconnect reads "/Target/..." keys, not the "/Settings/General/..." keys used
-            // by Start and the settings panel.
+            // This reconnect reads the same "/Settings/General/..." keys as Start and the settings
+            // panel.
             if (this.sftp == null || !this.sftp.IsConnected)
             {
                 // reconnect!
@@ -332,14 +332,14 @@ namespace Restreamer
                     Logger.Debug("Connection is gone. Attempting reconnect.");
 
                     Restreamer.SettingsHelper settings = SettingsHelper.GetInstance();
-                    string host = GetSetting("/Target/SFTPHost", "www.somewhere.com");
-                    int port = int.Parse(GetSetting("/Target/SFTPPort", "22"));
-                    string username = GetSetting("/Target/SFTPUsername", "username");
-                    string password = GetSetting("/Target/SFTPPassword", "password");
+                    string host = GetSetting("/Settings/General/SFTPHost", "www.somewhere.com");
+                    int port = int.Parse(GetSetting("/Settings/General/SFTPPort", "22"));
+                    string username = GetSetting("/Settings/General/SFTPUsername", "username");
+                    string password = GetSetting("/Settings/General/SFTPPassword", "password");
 
                     lock (this.uploadDirectory)
                     {
-                        this.uploadDirectory = settings.GetSetting("/Target/SFTPDirectory", "/var/www/example.com/hls/");
+                        this.uploadDirectory = settings.GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
 
                         if (this.uploadDirectory.StartsWith("/") && !this.uploadDirectory.EndsWith("/"))
                             this.uploadDirectory += "/";
@@ -473,7 +473,7 @@ namespace Restreamer
             {
                 lock (this.uploadDirectory)
                 {
-                    this.uploadDirectory = GetSetting("/Targer/SFTPDirectory", "/var/www/example.com/hls/");
+                    this.uploadDirectory = GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
 
                     if (this.uploadDirectory.StartsWith("/") && !this.uploadDirectory.EndsWith("/"))
                         this.uploadDirectory += "/";

@@ -13,13 +13,13 @@ namespace Restreamer
 	/// </summary>
 	class TSDownloader: Downloader
 	{
-		SourceStream source;
+		protected SourceStream source;
 		Thread downloaderThread;
-		bool stopping;
-		Segmenter segmenter;
+		protected bool stopping;
+		protected Segmenter segmenter;
 		FileStream dump;
 		Queue<BaseStreamTarget> streamTargetCache = new Queue<BaseStreamTarget>();
-		string tempDirectory = @"D:\Temp\ReStreamer\";
+		protected string tempDirectory = @"D:\Temp\ReStreamer\";
 		string status = "Starting...";
 		
 		public TSDownloader(SourceStream source)
@@ -72,12 +72,12 @@ namespace Restreamer
 			}
 			return result;
 		}
-		private void SetStatus(string status) {
+		protected void SetStatus(string status) {
 			lock(this) {
 				this.status = status;
 			}
 		}
-		private void WorkerThread()
+		protected virtual void WorkerThread()
 		{
 			Logger.Debug("Worker starting for: "+source.url);
 			// Holds 1000 packets of 188 bytes.
