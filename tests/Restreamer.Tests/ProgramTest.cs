@@ -61,7 +61,7 @@ namespace Restreamer.Tests
         /// <summary>
         /// Answers the next modal window (a dialog or a message box) from a timer in its loop.
         /// </summary>
-        protected static void AnswerNextDialog(Action<Form> answer)
+        protected static System.Windows.Forms.Timer AnswerNextDialog(Action<Form> answer)
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
@@ -74,6 +74,7 @@ namespace Restreamer.Tests
                 }
             };
             timer.Start();
+            return timer;
         }
 
         protected static void Click(Form dialog, string button)
@@ -86,10 +87,65 @@ namespace Restreamer.Tests
         /// </summary>
         protected static string CloseMessageBox(Form box, DialogResult answer)
         {
-            string text = string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + " " + box.Text + " " + Field<string>(box, "msgbox_text");
+            string text = box.Text + ": " + Field<string>(box, "msgbox_text");
             box.DialogResult = answer;
             return text;
         }
+
+        /// <summary>
+        /// Shows the Settings page with the given Web Target selected, and returns its control.
+        /// </summary>
+        protected static UserControl ShowWebTarget(int index, out SettingsPage page)
+        {
+            page = new SettingsPage();
+            Form host = new Form();
+            host.Controls.Add(page);
+            host.Show();
+            Field<ComboBox>(page, "comboBoxTargetPlugin").SelectedIndex = index;
+            Application.DoEvents();
+            return (UserControl)Field<Panel>(page, "panelTarget").Controls[0];
+        }
+
+        /// <summary>
+        /// Clicks a target's Test Connection button and returns what the message box said.
+        /// </summary>
+        protected static string TestConnection(UserControl target)
+        {
+            string message = null;
+            AnswerNextDialog(box => message = CloseMessageBox(box, DialogResult.OK));
+            Call(target, "buttonTest_Click", null, EventArgs.Empty);
+            return message;
+        }
+
+        /// <summary>
+        /// What Test Connection says with the right settings, then a missing directory, then also a
+        /// wrong password, then also no address.
+        /// </summary>
+        protected static string[] TestConnectionOutcomes(UserControl target, string missingDirectory)
+        {
+            string passed = TestConnection(target);
+            Field<TextBox>(target, "textBoxDirectory").Text = missingDirectory;
+            string missing = TestConnection(target);
+            Field<TextBox>(target, "textBoxPassword").Text = "wrong";
+            string refused = TestConnection(target);
+            Field<TextBox>(target, "textBoxAddress").Text = "";
+            return new[] { passed, missing, refused, TestConnection(target) };
+        }
+
+        /// <summary>
+        /// Starts a TSDownloader on a 30-second test stream served at once and held open, so its
+        /// seven whole segments are published within moments.
+        /// </summary>
+        internal static TSDownloader StartTransportStream(string target, out SourceServer server)
+        {
+            server = new SourceServer(Path.GetDirectoryName(TransportStream.Value), FreePort());
+            server.Live.Add("source.ts");
+            TSDownloader downloader = new TSDownloader(new SourceStream(server.Url + "source.ts", target, 0));
+            downloader.Start();
+            return downloader;
+        }
+
+        protected static readonly Lazy<string> TransportStream = new Lazy<string>(() => MakeTransportStream(30));
 
         /// <summary>
         /// Pumps the window messages until the condition holds or the time is up.
@@ -105,6 +161,12 @@ namespace Restreamer.Tests
                 Thread.Sleep(100);
             }
             return true;
+        }
+
+        protected static string ReadShared(string file)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         protected static int FreePort()

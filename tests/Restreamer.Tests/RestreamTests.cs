@@ -11,12 +11,11 @@ namespace Restreamer.Tests
 {
     public class RestreamTests : ProgramTest, IDisposable
     {
-        static readonly Lazy<string> sourceFile = new Lazy<string>(() => MakeTransportStream(30));
         readonly SourceServer server;
 
         public RestreamTests()
         {
-            string folder = Path.GetDirectoryName(sourceFile.Value);
+            string folder = Path.GetDirectoryName(TransportStream.Value);
             server = new SourceServer(folder, FreePort());
             server.Live.Add("source.ts");
             Set("/Settings/General/SegmentCount", "3");

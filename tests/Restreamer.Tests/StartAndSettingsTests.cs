@@ -82,12 +82,6 @@ namespace Restreamer.Tests
             }
         }
 
-        static string ReadShared(string file)
-        {
-            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                return reader.ReadToEnd();
-        }
-
         [Fact]
         public void SettingsPageStoresWebTargetAndFolder()
         {
