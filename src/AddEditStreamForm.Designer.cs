@@ -37,9 +37,9 @@ namespace Restreamer
             // 
             // textBoxURL
             // 
-            this.textBoxURL.Location = new System.Drawing.Point(150, 9);
+            this.textBoxURL.Location = new System.Drawing.Point(200, 9);
             this.textBoxURL.Name = "textBoxURL";
-            this.textBoxURL.Size = new System.Drawing.Size(380, 20);
+            this.textBoxURL.Size = new System.Drawing.Size(330, 20);
             this.textBoxURL.TabIndex = 0;
             // 
             // label2
@@ -53,7 +53,7 @@ namespace Restreamer
             // 
             // textBoxTarget
             // 
-            this.textBoxTarget.Location = new System.Drawing.Point(150, 35);
+            this.textBoxTarget.Location = new System.Drawing.Point(200, 35);
             this.textBoxTarget.Name = "textBoxTarget";
             this.textBoxTarget.Size = new System.Drawing.Size(200, 20);
             this.textBoxTarget.TabIndex = 1;
@@ -69,7 +69,7 @@ namespace Restreamer
             // 
             // numericUpDownBitrate
             // 
-            this.numericUpDownBitrate.Location = new System.Drawing.Point(150, 61);
+            this.numericUpDownBitrate.Location = new System.Drawing.Point(200, 61);
             this.numericUpDownBitrate.Maximum = new decimal(new int[] { 2147483647, 0, 0, 0 });
             this.numericUpDownBitrate.Name = "numericUpDownBitrate";
             this.numericUpDownBitrate.Size = new System.Drawing.Size(100, 20);
