@@ -311,6 +311,10 @@ namespace Restreamer
                 // figure.
                 TimeSpan span = new TimeSpan(DateTime.Now.Ticks - start.Ticks);
                 Logger.Debug("Completed upload of: " + dest + " in " + span.TotalSeconds + " seconds");
+
+                // Recorded as "FTP:<streamID>:<remote path>", so AsyncStop can delete whatever
+                // ExpireSegment did not already remove.
+                TempFileManager.GetInstance().AddTempFile(0, "FTP:" + streamID + ":" + dest);
             }
             catch (Exception ex)
             {
@@ -328,6 +332,7 @@ namespace Restreamer
             {
                 string dest = this.uploadDirectory + Path.GetFileName(filename);
                 ftp.DeleteFile(dest);
+                TempFileManager.GetInstance().RemoveFromTempFileList("FTP:" + streamID + ":" + dest);
             }
             catch (Exception ex)
             {
@@ -335,29 +340,12 @@ namespace Restreamer
             }
         }
         /// <summary>
-        /// Entries look like "SFTP:host:/hls/a.ts". The prefix and everything up to the first
-        /// following colon are cut off, leaving "/hls/a.ts". One try covers the whole loop, so the
-        /// first failed delete skips the rest.
+        /// Deletes this stream's segments that ExpireSegment did not already remove, recorded as
+        /// "FTP:<streamID>:/hls/a.ts".
         /// </summary>
         public void AsyncStop()
         {
-            try
-            {
-                List<string> existingSegments = TempFileManager.GetInstance().GetTempFileList();
-                foreach (string s in existingSegments)
-                {
-                    if (s.StartsWith("SFTP:"))
-                    {
-                        string segmentToExpire = s.Substring(5); // Host:File
-                        segmentToExpire = segmentToExpire.Substring(segmentToExpire.IndexOf(':') + 1);
-                        ftp.DeleteFile(segmentToExpire);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("Unable to expire old segment: " + ex.ToString());
-            }
+            TempFileManager.GetInstance().DeleteTempFiles("FTP:" + streamID + ":", path => ftp.DeleteFile(path));
 
             // ftp ends null even if Disconnect throws, so a later Start always opens a fresh
             // connection.

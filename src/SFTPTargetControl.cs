@@ -418,31 +418,8 @@ namespace Restreamer
 
         public void AsyncStop()
         {
-            try
-            {
-                List<string> tempFiles = TempFileManager.GetInstance().GetTempFileList();
-
-                foreach (string tempName in tempFiles)
-                {
-                    // Entries from every stream carrying this prefix are deleted here, not only
-                    // those from this stream.
-                    if (tempName.StartsWith("SFTP:"))
-                    {
-                        // This drops "SFTP:" and the stream id up to the first colon, which leaves
-                        // the remote path.
-                        string tempNameEdited = tempName.Substring("SFTP:".Length);
-                        tempNameEdited = tempNameEdited.Substring(tempNameEdited.IndexOf(':') + 1);
-
-                        // The first failed delete leaves the loop, so the remaining segments are
-                        // left in place.
-                        sftp.DeleteFile(tempNameEdited);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("Unable to expire old segment: " + ex.ToString());
-            }
+            // Deletes this stream's segments that ExpireSegment did not already remove.
+            TempFileManager.GetInstance().DeleteTempFiles("SFTP:" + streamID + ":", path => sftp.DeleteFile(path));
             try
             {
                 this.sftp.Disconnect();

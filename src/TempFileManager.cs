@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Restreamer
 {
@@ -31,6 +33,28 @@ namespace Restreamer
         public List<string> GetTempFileList()
         {
             return (tempFiles);
+        }
+
+        /// <summary>
+        /// Deletes, through the given delete, each entry that starts with the prefix, passing the
+        /// rest of the entry, and drops the entry once its file is deleted. The entries are copied
+        /// out first, because other streams' threads change the list meanwhile. A failed delete is
+        /// logged and the others still run.
+        /// </summary>
+        public void DeleteTempFiles(string prefix, Action<string> delete)
+        {
+            foreach (string filename in tempFiles.ToArray().Where(entry => entry.StartsWith(prefix)))
+            {
+                try
+                {
+                    delete(filename.Substring(prefix.Length));
+                    RemoveFromTempFileList(filename);
+                }
+                catch (Exception e)
+                {
+                    Logger.Error("Unable to expire old segment: " + e.ToString());
+                }
+            }
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -49,20 +50,35 @@ namespace Restreamer.Tests
             Assert.Contains("Hostname not specified", outcomes[3]);
         }
 
+        static string[] Published(string prefix)
+        {
+            return Directory.GetFiles(Root + "/hls", prefix + "*").Select(Path.GetFileName).OrderBy(n => n).ToArray();
+        }
+
         [Fact]
-        public void StreamIsPublishedToTheServerAndDisconnectsOnStop()
+        public void StoppingOneStreamRemovesOnlyItsSegmentsAndDisconnects()
         {
             Set("/Settings/General/UploadMethod", "FTP");
             Set("/Settings/General/SegmentCount", "3");
-            SourceServer server;
+            SourceServer server, otherServer;
             TSDownloader downloader = StartTransportStream("ftp.m3u8", out server);
+            // The second target is made once the first is: libgdiplus's text layout, which
+            // building a target control runs, crashes when two threads first reach it at once.
+            Assert.True(WaitFor(() => Field<Segmenter>(downloader, "segmenter") != null, 5));
+            TSDownloader other = StartTransportStream("other.m3u8", out otherServer);
             using (server)
+            using (otherServer)
             {
-                Assert.True(WaitFor(() => File.Exists(Root + "/hls/ftp.m3u8") && File.ReadAllText(Root + "/hls/ftp.m3u8").Contains("ftp6.ts"), 20));
-                Assert.Equal(new[] { "ftp4.ts", "ftp5.ts", "ftp6.ts" }, Directory.GetFiles(Root + "/hls", "ftp*.ts").Select(Path.GetFileName).OrderBy(n => n));
+                Func<string, bool> listsSixth = name => File.Exists(Root + "/hls/" + name + ".m3u8") && File.ReadAllText(Root + "/hls/" + name + ".m3u8").Contains(name + "6.ts");
+                Assert.True(WaitFor(() => listsSixth("ftp") && listsSixth("other"), 20));
+                Assert.Equal(new[] { "ftp.m3u8", "ftp4.ts", "ftp5.ts", "ftp6.ts" }, Published("ftp"));
                 object target = Field<object>(Field<Segmenter>(downloader, "segmenter"), "target");
                 downloader.Stop();
                 Assert.True(WaitFor(() => Field<object>(target, "ftp") == null, 5));
+                Assert.Equal(new[] { "ftp.m3u8" }, Published("ftp"));
+                Assert.Equal(new[] { "other.m3u8", "other4.ts", "other5.ts", "other6.ts" }, Published("other"));
+                other.Stop();
+                Assert.True(WaitFor(() => Published("other").SequenceEqual(new[] { "other.m3u8" }), 5));
             }
         }
 

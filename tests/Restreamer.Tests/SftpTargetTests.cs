@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -55,18 +56,27 @@ namespace Restreamer.Tests
         }
 
         [Fact]
-        public void StreamIsPublishedAndRemovedOnStop()
+        public void StoppingOneStreamRemovesOnlyItsSegments()
         {
             Set("/Settings/General/UploadMethod", "SFTP");
             Set("/Settings/General/SegmentCount", "3");
-            SourceServer server;
+            SourceServer server, otherServer;
             TSDownloader downloader = StartTransportStream("sftp.m3u8", out server);
+            // The second target is made once the first is: libgdiplus's text layout, which
+            // building a target control runs, crashes when two threads first reach it at once.
+            Assert.True(WaitFor(() => Field<Segmenter>(downloader, "segmenter") != null, 5));
+            TSDownloader other = StartTransportStream("other.m3u8", out otherServer);
             using (server)
+            using (otherServer)
             {
-                Assert.True(WaitFor(() => File.Exists(Directory + "sftp.m3u8") && File.ReadAllText(Directory + "sftp.m3u8").Contains("sftp6.ts"), 20));
+                Func<string, bool> listsSixth = name => File.Exists(Directory + name + ".m3u8") && File.ReadAllText(Directory + name + ".m3u8").Contains(name + "6.ts");
+                Assert.True(WaitFor(() => listsSixth("sftp") && listsSixth("other"), 20));
                 Assert.Equal(new[] { "sftp.m3u8", "sftp4.ts", "sftp5.ts", "sftp6.ts" }, Published("sftp"));
                 downloader.Stop();
                 Assert.True(WaitFor(() => Published("sftp").SequenceEqual(new[] { "sftp.m3u8" }), 5));
+                Assert.Equal(new[] { "other.m3u8", "other4.ts", "other5.ts", "other6.ts" }, Published("other"));
+                other.Stop();
+                Assert.True(WaitFor(() => Published("other").SequenceEqual(new[] { "other.m3u8" }), 5));
             }
         }
 
