@@ -3,12 +3,18 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Restreamer.Tests
 {
-    public class LicenseTests : ProgramTest
+    public class LicenseTests : ProgramTest, IDisposable
     {
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SYVATRA", false);
+        }
+
         static void AnswerLicenseDialog(string key, string button)
         {
             AnswerNextDialog(dialog =>

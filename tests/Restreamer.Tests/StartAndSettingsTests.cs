@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
@@ -6,8 +7,13 @@ using Xunit;
 
 namespace Restreamer.Tests
 {
-    public class StartAndSettingsTests : ProgramTest
+    public class StartAndSettingsTests : ProgramTest, IDisposable
     {
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SYVATRA", false);
+        }
+
         [Fact]
         public void StartShowsStreamsPageSavesConfigAndRestoresGeometry()
         {

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Restreamer.Tests
@@ -30,6 +31,7 @@ namespace Restreamer.Tests
         {
             if (stub != null)
                 stub.Kill();
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SYVATRA", false);
         }
 
         void StartStub(string version)
