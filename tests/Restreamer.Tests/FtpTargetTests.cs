@@ -50,11 +50,6 @@ namespace Restreamer.Tests
             Assert.Contains("Hostname not specified", outcomes[3]);
         }
 
-        static string[] Published(string prefix)
-        {
-            return Directory.GetFiles(Root + "/hls", prefix + "*").Select(Path.GetFileName).OrderBy(n => n).ToArray();
-        }
-
         [Fact]
         public void StoppingOneStreamRemovesOnlyItsSegmentsAndDisconnects()
         {
@@ -62,23 +57,20 @@ namespace Restreamer.Tests
             Set("/Settings/General/SegmentCount", "3");
             SourceServer server, otherServer;
             TSDownloader downloader = StartTransportStream("ftp.m3u8", out server);
-            // The second target is made once the first is: libgdiplus's text layout, which
-            // building a target control runs, crashes when two threads first reach it at once.
-            Assert.True(WaitFor(() => Field<Segmenter>(downloader, "segmenter") != null, 5));
-            TSDownloader other = StartTransportStream("other.m3u8", out otherServer);
+            TSDownloader other = StartSecondTransportStream(downloader, "other.m3u8", out otherServer);
             using (server)
             using (otherServer)
             {
                 Func<string, bool> listsSixth = name => File.Exists(Root + "/hls/" + name + ".m3u8") && File.ReadAllText(Root + "/hls/" + name + ".m3u8").Contains(name + "6.ts");
                 Assert.True(WaitFor(() => listsSixth("ftp") && listsSixth("other"), 20));
-                Assert.Equal(new[] { "ftp.m3u8", "ftp4.ts", "ftp5.ts", "ftp6.ts" }, Published("ftp"));
+                Assert.Equal(new[] { "ftp.m3u8", "ftp4.ts", "ftp5.ts", "ftp6.ts" }, Published(Root + "/hls", "ftp"));
                 object target = Field<object>(Field<Segmenter>(downloader, "segmenter"), "target");
                 downloader.Stop();
                 Assert.True(WaitFor(() => Field<object>(target, "ftp") == null, 5));
-                Assert.Equal(new[] { "ftp.m3u8" }, Published("ftp"));
-                Assert.Equal(new[] { "other.m3u8", "other4.ts", "other5.ts", "other6.ts" }, Published("other"));
+                Assert.Equal(new[] { "ftp.m3u8" }, Published(Root + "/hls", "ftp"));
+                Assert.Equal(new[] { "other.m3u8", "other4.ts", "other5.ts", "other6.ts" }, Published(Root + "/hls", "other"));
                 other.Stop();
-                Assert.True(WaitFor(() => Published("other").SequenceEqual(new[] { "other.m3u8" }), 5));
+                Assert.True(WaitFor(() => Published(Root + "/hls", "other").SequenceEqual(new[] { "other.m3u8" }), 5));
             }
         }
 

@@ -145,6 +145,24 @@ namespace Restreamer.Tests
             return downloader;
         }
 
+        /// <summary>
+        /// Starts a second stream once the first one's target is made: libgdiplus's text layout,
+        /// which building a target control runs, crashes when two threads first reach it at once.
+        /// </summary>
+        internal static TSDownloader StartSecondTransportStream(TSDownloader first, string target, out SourceServer server)
+        {
+            Xunit.Assert.True(WaitFor(() => Field<Segmenter>(first, "segmenter") != null, 5));
+            return StartTransportStream(target, out server);
+        }
+
+        /// <summary>
+        /// The names of a folder's files that start with the prefix, in order.
+        /// </summary>
+        protected static string[] Published(string folder, string prefix)
+        {
+            return Directory.GetFiles(folder, prefix + "*").Select(Path.GetFileName).OrderBy(n => n).ToArray();
+        }
+
         protected static readonly Lazy<string> TransportStream = new Lazy<string>(() => MakeTransportStream(30));
 
         /// <summary>

@@ -26,11 +26,6 @@ namespace Restreamer.Tests
                 File.Delete(file);
         }
 
-        static string[] Published(string prefix)
-        {
-            return System.IO.Directory.GetFiles(Directory, prefix + "*").Select(Path.GetFileName).OrderBy(n => n).ToArray();
-        }
-
         [Fact]
         public void SettingsBoxesLoadAndSave()
         {
@@ -62,21 +57,18 @@ namespace Restreamer.Tests
             Set("/Settings/General/SegmentCount", "3");
             SourceServer server, otherServer;
             TSDownloader downloader = StartTransportStream("sftp.m3u8", out server);
-            // The second target is made once the first is: libgdiplus's text layout, which
-            // building a target control runs, crashes when two threads first reach it at once.
-            Assert.True(WaitFor(() => Field<Segmenter>(downloader, "segmenter") != null, 5));
-            TSDownloader other = StartTransportStream("other.m3u8", out otherServer);
+            TSDownloader other = StartSecondTransportStream(downloader, "other.m3u8", out otherServer);
             using (server)
             using (otherServer)
             {
                 Func<string, bool> listsSixth = name => File.Exists(Directory + name + ".m3u8") && File.ReadAllText(Directory + name + ".m3u8").Contains(name + "6.ts");
                 Assert.True(WaitFor(() => listsSixth("sftp") && listsSixth("other"), 20));
-                Assert.Equal(new[] { "sftp.m3u8", "sftp4.ts", "sftp5.ts", "sftp6.ts" }, Published("sftp"));
+                Assert.Equal(new[] { "sftp.m3u8", "sftp4.ts", "sftp5.ts", "sftp6.ts" }, Published(Directory, "sftp"));
                 downloader.Stop();
-                Assert.True(WaitFor(() => Published("sftp").SequenceEqual(new[] { "sftp.m3u8" }), 5));
-                Assert.Equal(new[] { "other.m3u8", "other4.ts", "other5.ts", "other6.ts" }, Published("other"));
+                Assert.True(WaitFor(() => Published(Directory, "sftp").SequenceEqual(new[] { "sftp.m3u8" }), 5));
+                Assert.Equal(new[] { "other.m3u8", "other4.ts", "other5.ts", "other6.ts" }, Published(Directory, "other"));
                 other.Stop();
-                Assert.True(WaitFor(() => Published("other").SequenceEqual(new[] { "other.m3u8" }), 5));
+                Assert.True(WaitFor(() => Published(Directory, "other").SequenceEqual(new[] { "other.m3u8" }), 5));
             }
         }
 
