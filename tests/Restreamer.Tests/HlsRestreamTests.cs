@@ -85,7 +85,8 @@ namespace Restreamer.Tests
                     downloader.Start();
                     Assert.True(WaitFor(() => Published().Length == 4, 10));
                     Assert.Equal(Enumerable.Range(0, 4).Select(n => "seg_" + (bitrate == 0 ? 0 : 1) + "_" + n + ".ts"), Published());
-                    Assert.Contains("#EXT-X-MEDIA-SEQUENCE:0\n#EXTINF:1.000000,\nseg_", File.ReadAllText(targetFolder + "pick.m3u8").Replace(".000,", ".000000,"));
+                    // The folder target rewrites the playlist in place, so a read can meet it empty.
+                    Assert.True(WaitFor(() => File.ReadAllText(targetFolder + "pick.m3u8").Replace(".000,", ".000000,").Contains("#EXT-X-MEDIA-SEQUENCE:0\n#EXTINF:1.000000,\nseg_"), 5));
                     Assert.True(WaitFor(() => server.Requests.Count(name => name.StartsWith("v")) >= 4, 5));
                     downloader.Stop();
                     Assert.True(WaitFor(() => Published().Length == 0, 5));
