@@ -280,7 +280,9 @@ namespace Restreamer
 			sourcesXml += "</Streams>\n";
 			System.IO.File.WriteAllText(SettingsHelper.GetInstance().GetDataDirectory()+"streams.xml", sourcesXml);
 			if (streaming) {
-				SetThreadExecutionState(fPreviousExecutionState);
+				// Asks again for the machine to stay awake; the saved previous state is restored
+				// only when streaming stops.
+				SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED);
 			}
 		}
 		void listViewStreams_DoubleClick(object sender, EventArgs e)

@@ -103,53 +103,60 @@ namespace Restreamer
 					}
 					
 					HttpWebResponse resp = (HttpWebResponse)req.GetResponse();	
-					Logger.Debug("Content length is "+resp.ContentLength);
-					Logger.Debug("Content type is "+resp.ContentType);
-					Stream stream = resp.GetResponseStream();
+					try {
+						Logger.Debug("Content length is "+resp.ContentLength);
+						Logger.Debug("Content type is "+resp.ContentType);
+						Stream stream = resp.GetResponseStream();
 
-					DateTime mark = DateTime.Now;
-					int processed = 0;
-					int read;
-					do {
-						// Reads up to 20 transport packets (3760 bytes) at a time.
-						byte[] temp = new byte[188*20];
-						read = stream.Read(temp, 0, temp.Length);
-						if (read < temp.Length)
-							Thread.Sleep(10);
-						Console.WriteLine("Got "+read+" bytes");
+						DateTime mark = DateTime.Now;
+						int processed = 0;
+						int read;
+						do {
+							// Reads up to 20 transport packets (3760 bytes) at a time.
+							byte[] temp = new byte[188*20];
+							read = stream.Read(temp, 0, temp.Length);
+							if (read < temp.Length)
+								Thread.Sleep(10);
+							Console.WriteLine("Got "+read+" bytes");
 						
-						if (read==0) {
-							Logger.Error("TSDownloader.Read got zero bytes. Connection gone?");
-							SoundHelper.Disconnected();
-						}
-						
-						if (read>0) {
-							if (dump!=null) {
-								dump.Write(temp, 0, read);
+							if (read==0) {
+								Logger.Error("TSDownloader.Read got zero bytes. Connection gone?");
+								SoundHelper.Disconnected();
 							}
-							Logger.Debug("Available write space: "+ringBuffer.GetMaxWriteSize());
-							ringBuffer.WriteBinary(temp, read);
-						}
 						
-						byte[] tp = new byte[188];
-						// Drains only whole 188-byte packets and leaves any partial packet for the
-						// next read, which keeps packet boundaries aligned.
-						while (ringBuffer.GetMaxReadSize()>188) {
-							ringBuffer.ReadBinary(tp, 188);
-							segmenter.AddData(tp, 188);
-						}
-						SetStatus("Running: "+segmenter.GetStatus());
+							if (read>0) {
+								if (dump!=null) {
+									dump.Write(temp, 0, read);
+								}
+								Logger.Debug("Available write space: "+ringBuffer.GetMaxWriteSize());
+								ringBuffer.WriteBinary(temp, read);
+							}
 						
-						processed += read;
-						DateTime now = DateTime.Now;
-						TimeSpan diff = new TimeSpan(now.Ticks - mark.Ticks);
-						if (diff.TotalMilliseconds>10000) {
-							Logger.Debug("TSDownloader processed "+processed+" bytes in the last 10 seconds");
-							mark = now;
-							processed = 0;
-						}
-					} while (!stopping && read>0);
-					resp.Close();
+							byte[] tp = new byte[188];
+							// Drains only whole 188-byte packets and leaves any partial packet for the
+							// next read, which keeps packet boundaries aligned.
+							while (ringBuffer.GetMaxReadSize()>=188) {
+								ringBuffer.ReadBinary(tp, 188);
+								segmenter.AddData(tp, 188);
+							}
+							SetStatus("Running: "+segmenter.GetStatus());
+						
+							processed += read;
+							DateTime now = DateTime.Now;
+							TimeSpan diff = new TimeSpan(now.Ticks - mark.Ticks);
+							if (diff.TotalMilliseconds>10000) {
+								Logger.Debug("TSDownloader processed "+processed+" bytes in the last 10 seconds");
+								mark = now;
+								processed = 0;
+							}
+						} while (!stopping && read>0);
+					} finally {
+						// Closed on a clean end and on a failure alike, so no connection is left open.
+						resp.Close();
+					}
+					// The source ended cleanly: a fresh buffer drops any partial packet, so the next
+					// connection starts aligned.
+					ringBuffer = new RingBuffer(188000);
 				} catch (Exception e) {
 					SetStatus("Failed: "+e.Message);
 					SoundHelper.Disconnected();

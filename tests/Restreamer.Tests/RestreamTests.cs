@@ -69,6 +69,10 @@ namespace Restreamer.Tests
             Process probe = Run("ffprobe", "-v error -show_entries format=duration -of csv=p=0 " + targetFolder + "news4.ts");
             Assert.InRange(double.Parse(probe.StandardOutput.ReadToEnd(), System.Globalization.CultureInfo.InvariantCulture), 3.9, 4.5);
 
+            // Saving the list while streaming keeps the machine awake.
+            Call(page, "buttonRemove_Click", null, EventArgs.Empty);
+            Assert.Equal(StreamsPage.ES_CONTINUOUS | StreamsPage.ES_SYSTEM_REQUIRED, StreamsPage.SetThreadExecutionState(0));
+
             StartStop(page);
             Assert.Equal("Stopped", Row(page, 0).SubItems[2].Text);
             Assert.True(WaitFor(() => Published(".ts").Length == 0, 5));
@@ -88,6 +92,21 @@ namespace Restreamer.Tests
                 Assert.NotEmpty(listed);
                 Assert.All(listed, name => Assert.Matches("^" + stream + "[0-9]+\\.ts$", name));
             }
+            StartStop(page);
+        }
+
+        [Fact]
+        public void SourceThatEndsWithAPartialPacketIsFetchedAgainInStep()
+        {
+            byte[] stream = File.ReadAllBytes(TransportStream.Value);
+            File.WriteAllBytes(Path.GetDirectoryName(TransportStream.Value) + "/ends.ts", stream.Take(stream.Length - 100).ToArray());
+            StreamsPage page = ShowPage("ends.m3u8 ends.ts");
+            StartStop(page);
+            // Once the third fetch begins, two passes are cut: seven segments from the first, and
+            // eight more from the second only if its packets are read in step.
+            Assert.True(WaitFor(() => server.Requests.Count(name => name == "ends.ts") >= 3, 20));
+            Segmenter segmenter = Field<Segmenter>(Field<Dictionary<SourceStream, Downloader>>(page, "activeStreams").Values.Single(), "segmenter");
+            Assert.InRange(Field<long>(segmenter, "segmentsPublished"), 14, long.MaxValue);
             StartStop(page);
         }
 
