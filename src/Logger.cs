@@ -88,11 +88,13 @@ namespace Restreamer
             // Every exception is swallowed, so logging never throws into the caller.
             try
             {
-                // The first message reads the level setting, rotates old logs and opens a fresh
-                // file.
-                if (initialised == false)
+                // One lock covers the first-message check, the writer and the counter, so threads
+                // logging at once neither repeat the rotation nor interleave their lines.
+                lock (locker)
                 {
-                    lock (locker)
+                    // The first message reads the level setting, rotates old logs and opens a fresh
+                    // file.
+                    if (initialised == false)
                     {
 
 
@@ -177,58 +179,61 @@ namespace Restreamer
                         {
                         }
                     }
-                }
-                if (writer != null)
-                {
-                    DateTime now = DateTime.Now;
-                    string s = now.ToString("yyyy-MM-dd HH:mm:ss")+"."+now.Millisecond.ToString("000") + "\t[" + level + "][" + Thread.CurrentThread.ManagedThreadId + "]\t" + message;
-                    // Adds 2 for the CRLF that WriteLine appends.
-                    logLength += (s.Length + 2);
-                    // Rollover repeats the startup rotation chain and then resets the counter.
-                    if(logLength > maxLogLength)
+                    if (writer != null)
                     {
-                        writer.Close();
+                        DateTime now = DateTime.Now;
+                        string s = now.ToString("yyyy-MM-dd HH:mm:ss")+"."+now.Millisecond.ToString("000") + "\t[" + level + "][" + Thread.CurrentThread.ManagedThreadId + "]\t" + message;
+                        // Adds 2 for the CRLF that WriteLine appends.
+                        logLength += (s.Length + 2);
+                        // Rollover repeats the startup rotation chain and then resets the counter.
+                        if(logLength > maxLogLength)
+                        {
+                            writer.Close();
+                            // Cleared at once: if the new file cannot be made, logging to file stops
+                            // here instead of rotating the old logs again at every message.
+                            writer = null;
 
-                        string fileName = SettingsHelper.GetInstance().GetDataDirectory() + logFileName;
+                            string fileName = SettingsHelper.GetInstance().GetDataDirectory() + logFileName;
 
-                        try
-                        {
-                            File.Delete(fileName + ".3");
-                        }
-                        catch (Exception ex)
-                        {
-                        }
+                            try
+                            {
+                                File.Delete(fileName + ".3");
+                            }
+                            catch (Exception ex)
+                            {
+                            }
 
-                        try
-                        {
-                            File.Move(fileName + ".2", fileName + ".3");
-                        }
-                        catch (Exception ex)
-                        {
-                        }
+                            try
+                            {
+                                File.Move(fileName + ".2", fileName + ".3");
+                            }
+                            catch (Exception ex)
+                            {
+                            }
 
-                        try
-                        {
-                            File.Move(fileName + ".1", fileName + ".2");
-                        }
-                        catch (Exception ex)
-                        {
-                        }
-                        try
-                        {
-                            File.Move(fileName, fileName + ".1");
-                        }
-                        catch (Exception ex)
-                        {
-                        }
+                            try
+                            {
+                                File.Move(fileName + ".1", fileName + ".2");
+                            }
+                            catch (Exception ex)
+                            {
+                            }
+                            try
+                            {
+                                File.Move(fileName, fileName + ".1");
+                            }
+                            catch (Exception ex)
+                            {
+                            }
 
-                        writer = File.CreateText(fileName);
-                        writer.WriteLine("[...rollover]");
-                        logLength = 0;
+                            writer = File.CreateText(fileName);
+                            writer.WriteLine("[...rollover]");
+                            logLength = 0;
+                        }
+                        writer.WriteLine(s);
+                        // Flushing every line keeps the log file complete if the process dies.
+                        writer.Flush();
                     }
-                    writer.WriteLine(s);
-                    // Flushing every line keeps the log file complete if the process dies.
-                    writer.Flush();
                 }
 
                 // Console colour is reset to White rather than to the colour that was set before.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 
@@ -55,7 +56,9 @@ namespace Restreamer
                     foreach (String sectionName in new String[] { "Version", "General" })
                     {
                         Logger.Info("  updating /Settings/" + sectionName + "/*");
-                        foreach (XmlNode node in masterConfig.SelectNodes("/Settings/" + sectionName + "/*"))
+                        // Listed up front: a node replaced below leaves the document, and a list
+                        // read lazily would stop at it and skip the nodes after it.
+                        foreach (XmlNode node in masterConfig.SelectNodes("/Settings/" + sectionName + "/*").Cast<XmlNode>().ToList())
                         {
                             string attrMatch = "";
                             if (node.Attributes.Count > 0)

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
@@ -46,7 +49,7 @@ namespace Restreamer.Tests
         {
             File.WriteAllText(DataDirectory + "Config.xml", "<Settings><Version><CurrentVersion>0.9.0</CurrentVersion>"
                 + "<LastNotifiedVersion>0.9.5</LastNotifiedVersion><License>typed</License></Version>"
-                + "<General><Folder>/user/folder/</Folder><SegmentCount>7</SegmentCount></General></Settings>");
+                + "<General><TempFilesDirectory kept=\"yes\">/user/temp/</TempFilesDirectory><Folder>/user/folder/</Folder><SegmentCount>7</SegmentCount></General></Settings>");
             SettingsHelper.GetInstance().Reload();
 
             UpdateManager.CheckForRequiredUpgrade();
@@ -56,6 +59,7 @@ namespace Restreamer.Tests
             Assert.Equal("1.0.0", upgraded.SelectSingleNode("/Settings/Version/CurrentVersion").InnerText);
             Assert.Equal("1.0.0", upgraded.SelectSingleNode("/Settings/Version/LastNotifiedVersion").InnerText);
             Assert.Equal("typed", upgraded.SelectSingleNode("/Settings/Version/License").InnerText);
+            Assert.Equal("/user/temp/", upgraded.SelectSingleNode("/Settings/General/TempFilesDirectory").InnerText);
             Assert.Equal("/user/folder/", upgraded.SelectSingleNode("/Settings/General/Folder").InnerText);
             Assert.Equal("FOLDER", upgraded.SelectSingleNode("/Settings/General/UploadMethod").InnerText);
             Assert.Equal(7, SettingsHelper.GetInstance().GetSetting("/Settings/General/SegmentCount", 0));
@@ -74,8 +78,14 @@ namespace Restreamer.Tests
                 Logger.Debug("a debug line");
                 Logger.SetLogFileName("logs\\level-test.log");
                 Logger.Error("after rotation");
+                Thread[] threads = Enumerable.Range(0, 4).Select(n => new Thread(() => { for (int i = 0; i < 2000; i++) Logger.Error("from thread " + n); })).ToArray();
+                foreach (Thread thread in threads)
+                    thread.Start();
+                foreach (Thread thread in threads)
+                    thread.Join();
 
                 Assert.Contains("after rotation", ReadShared(log));
+                Assert.Equal(8000, Regex.Matches(ReadShared(log), @"^[-0-9]{10} [:.0-9]{12}\t\[ERROR\]\[[0-9]+\]\tfrom thread [0-3]\r?$", RegexOptions.Multiline).Count);
                 string rotated = ReadShared(log + ".1");
                 Assert.Contains("[ERROR]", rotated);
                 Assert.Contains("an error line", rotated);
