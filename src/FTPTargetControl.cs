@@ -21,6 +21,7 @@ namespace Restreamer
         private string streamID = "";
 
         private FtpClient ftp;
+        private Task stopping;
         XmlDocument doc = new XmlDocument();
 
         public FTPTargetControl()
@@ -130,11 +131,14 @@ namespace Restreamer
         }
 
         /// <summary>
-        /// An existing connection is reused as is, and settings are read only when none exists.
-        /// streamID is stored either way.
+        /// Waits for the cleanup of an earlier Stop, which ends by disconnecting. An existing
+        /// connection is then reused as is, and settings are read only when none exists. streamID
+        /// is stored either way.
         /// </summary>
         public bool Start(string streamID, out string reason)
         {
+            if (stopping != null)
+                stopping.Wait();
             this.streamID = streamID;
             reason = "";
             if (ftp == null)
@@ -259,9 +263,8 @@ namespace Restreamer
                     }
                 }
 
-                FileStream stream = File.OpenRead(filename);
-                UploadFile(stream, rootRelative);
-                stream.Close();
+                using (FileStream stream = File.OpenRead(filename))
+                    UploadFile(stream, rootRelative);
                 Logger.Debug("Uploaded: " + rootRelative);
 
             }
@@ -300,12 +303,13 @@ namespace Restreamer
                 Logger.Debug("About to upload: " + filename + " to: " + dest);
                 DateTime start = DateTime.Now;
 
-                FileStream stream = File.OpenRead(filename);
-                UploadFile(stream, dest);
-                // Length is read before Close. The int cast limits the reported size to files
-                // under 2 GB.
-                bytes = (int)stream.Length;
-                stream.Close();
+                using (FileStream stream = File.OpenRead(filename))
+                {
+                    UploadFile(stream, dest);
+                    // Length is read before the stream is closed. The int cast limits the reported
+                    // size to files under 2 GB.
+                    bytes = (int)stream.Length;
+                }
 
                 // Elapsed time uses wall-clock time, so a clock change during the upload skews the
                 // figure.
@@ -360,12 +364,11 @@ namespace Restreamer
             ftp = null;
         }
         /// <summary>
-        /// Returns true at once. Cleanup runs on the thread pool and is not awaited, so it may
-        /// still be running when Start is called again.
+        /// Returns true at once. Cleanup runs on the thread pool; a later Start waits for it.
         /// </summary>
         public bool Stop()
         {
-            Task task = Task.Factory.StartNew(() =>
+            stopping = Task.Factory.StartNew(() =>
             {
                 AsyncStop();
             });

@@ -56,6 +56,7 @@ namespace Restreamer
         }
 
         SftpClient sftp = null;
+        Task stopping;
 
         private void buttonTest_Click(object sender, EventArgs e)
         {
@@ -113,6 +114,10 @@ namespace Restreamer
 
         public bool Start(string streamID, out string reason)
         {
+            // The cleanup of an earlier Stop disconnects and drops the client, so it must end
+            // before the client is reused.
+            if (stopping != null)
+                stopping.Wait();
             this.streamID = streamID;
 
             reason = "";
@@ -130,7 +135,7 @@ namespace Restreamer
 
                 // The directory is given a trailing separator that matches its leading one, so
                 // file names can be appended straight onto it. "/hls" becomes "/hls/".
-                lock (this.uploadDirectory)
+                lock (this)
                 {
                     if (this.uploadDirectory.StartsWith("/") && !this.uploadDirectory.EndsWith("/"))
                         this.uploadDirectory += "/";
@@ -246,10 +251,12 @@ namespace Restreamer
                     }
                 }
 
-                FileStream fs = File.OpenRead(filename);
-                int len = (int)fs.Length;
-                this.sftp.UploadFile(fs, uploadsPath);
-                fs.Close();
+                int len;
+                using (FileStream fs = File.OpenRead(filename))
+                {
+                    len = (int)fs.Length;
+                    this.sftp.UploadFile(fs, uploadsPath);
+                }
 
                 Logger.Debug("Uploaded: " + uploadsPath);
 
@@ -337,7 +344,7 @@ namespace Restreamer
                     string username = GetSetting("/Settings/General/SFTPUsername", "username");
                     string password = GetSetting("/Settings/General/SFTPPassword", "password");
 
-                    lock (this.uploadDirectory)
+                    lock (this)
                     {
                         this.uploadDirectory = settings.GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
 
@@ -348,6 +355,9 @@ namespace Restreamer
                             this.uploadDirectory += "\\";
                     }
 
+                    // A client that lost its connection is disposed before it is replaced.
+                    if (this.sftp != null)
+                        this.sftp.Dispose();
                     this.sftp = new SftpClient(host, port, username, password);
                     this.sftp.ErrorOccurred += new EventHandler<Renci.SshNet.Common.ExceptionEventArgs>(sftp_ErrorOccurred);
                     this.sftp.OperationTimeout = new TimeSpan(0, 0, 0, 10);
@@ -378,10 +388,11 @@ namespace Restreamer
 
                 DateTime startTime = System.DateTime.Now;
 
-                FileStream fs = File.OpenRead(filename);
-                this.sftp.UploadFile(fs, uploadsPath);
-                len = (int)fs.Length;
-                fs.Close();
+                using (FileStream fs = File.OpenRead(filename))
+                {
+                    this.sftp.UploadFile(fs, uploadsPath);
+                    len = (int)fs.Length;
+                }
 
                 TimeSpan diff = new TimeSpan(DateTime.Now.Ticks - startTime.Ticks);
                 Logger.Debug("Completed upload of: " + uploadsPath + " in " + diff.TotalSeconds + " seconds");
@@ -433,8 +444,9 @@ namespace Restreamer
 
         public bool Stop()
         {
-            // The remote deletes run on a background task and Stop returns at once.
-            Task.Factory.StartNew(() =>
+            // The remote deletes run on a background task and Stop returns at once; a later Start
+            // waits for them.
+            stopping = Task.Factory.StartNew(() =>
             {
                 AsyncStop();
             });
@@ -448,7 +460,7 @@ namespace Restreamer
             // or a reconnect has set it.
             if (this.uploadDirectory == "")
             {
-                lock (this.uploadDirectory)
+                lock (this)
                 {
                     this.uploadDirectory = GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
 

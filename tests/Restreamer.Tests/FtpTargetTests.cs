@@ -88,5 +88,20 @@ namespace Restreamer.Tests
             Assert.True(WaitFor(() => File.ReadAllText(Root + "/hls/outer/inner/x.ts") == "segment", 5));
             ftp.Stop();
         }
+
+        [Fact]
+        public void StartRightAfterStopPublishesOnItsOwnConnection()
+        {
+            FTPTargetControl ftp = new FTPTargetControl();
+            string reason;
+            Assert.True(ftp.Start("first", out reason));
+            ftp.Stop();
+            Assert.True(ftp.Start("second", out reason));
+            System.Threading.Thread.Sleep(1000);
+            string file = NewFolder() + "second0.ts";
+            File.WriteAllText(file, "segment");
+            Assert.Equal(7, ftp.PublishSegment(file));
+            ftp.Stop();
+        }
     }
 }
