@@ -104,6 +104,9 @@ namespace Restreamer
                     }
                     catch (Exception)
                     {
+                        // The last failure goes to the handler below, which logs it and returns 0.
+                        if (i == 9)
+                            throw;
                     }
 
                     System.Threading.Thread.Sleep(20);
@@ -152,7 +155,7 @@ namespace Restreamer
 
                 File.Copy(filename, target, true);
                 FileInfo fi = new FileInfo(filename);
-                TempFileManager.GetInstance().AddTempFile(0,"LOCAL:" + streamID + ":" + uploadDirectory + System.IO.Path.GetFileName(filename));
+                TempFileManager.GetInstance().AddTempFile(0,"LOCAL:" + streamID + ":" + target);
             }
             catch (Exception e)
             {
@@ -239,16 +242,17 @@ namespace Restreamer
 
         private void buttonBrowse_Click(object sender, EventArgs e)
         {
-            FolderBrowserDialog dlg = new FolderBrowserDialog();
-
-            if (dlg.ShowDialog() == DialogResult.OK)
+            using (FolderBrowserDialog dlg = new FolderBrowserDialog())
             {
-                string selected = dlg.SelectedPath;
+                if (dlg.ShowDialog() == DialogResult.OK)
+                {
+                    string selected = dlg.SelectedPath;
 
-                if (!selected.EndsWith("\\"))
-                    selected += "\\";
+                    if (!selected.EndsWith("\\"))
+                        selected += "\\";
 
-                textBoxDirectory.Text = selected;
+                    textBoxDirectory.Text = selected;
+                }
             }
         }
 

@@ -48,10 +48,13 @@ namespace Restreamer
         public string CalculateMD5Hash(string input)
         {
             // step 1, calculate MD5 hash from input
-            MD5 md5 = System.Security.Cryptography.MD5.Create();
-            // ASCII encoding turns non-ASCII characters into '?' before hashing.
-            byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
-            byte[] hash = md5.ComputeHash(inputBytes);
+            byte[] hash;
+            using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+            {
+                // ASCII encoding turns non-ASCII characters into '?' before hashing.
+                byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
+                hash = md5.ComputeHash(inputBytes);
+            }
 
             // step 2, convert byte array to hex string
             StringBuilder sb = new StringBuilder();
@@ -72,12 +75,15 @@ namespace Restreamer
             string serial = "";
             try
             {
-                System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
-                foreach (System.Management.ManagementObject wmi_HD in searcher.Get())
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia"))
+                using (System.Management.ManagementObjectCollection disks = searcher.Get())
                 {
-                    if (wmi_HD["SerialNumber"] != null)
+                    foreach (System.Management.ManagementObject wmi_HD in disks)
                     {
-                        serial = wmi_HD["SerialNumber"].ToString();
+                        if (wmi_HD["SerialNumber"] != null)
+                        {
+                            serial = wmi_HD["SerialNumber"].ToString();
+                        }
                     }
                 }
             }
