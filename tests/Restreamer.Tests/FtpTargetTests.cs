@@ -97,6 +97,7 @@ namespace Restreamer.Tests
             Assert.True(ftp.Start("first", out reason));
             ftp.Stop();
             Assert.True(ftp.Start("second", out reason));
+            // Time for the first Stop's cleanup to disconnect, had Start not waited for it.
             System.Threading.Thread.Sleep(1000);
             string file = NewFolder() + "second0.ts";
             File.WriteAllText(file, "segment");
