@@ -166,7 +166,7 @@ namespace Restreamer
                 {
                     ftp = new FtpClient();
                     ftp.Host = host;
-                    ftp.Port = Convert.ToInt32(port);
+                    ftp.Port = port;
                     ftp.Credentials = new System.Net.NetworkCredential(username, password);
                     ftp.Connect();
                 }
@@ -201,8 +201,7 @@ namespace Restreamer
             s.Close();
             // Counts characters, not encoded bytes, so non-ASCII playlist text uploads more bytes
             // than this returns.
-            int bytes = m3u8.Length;
-            return bytes;
+            return m3u8.Length;
         }
         public Stream StartPublishFile(string filename, string relative)
         {

@@ -154,7 +154,6 @@ namespace Restreamer
                 }
 
                 File.Copy(filename, target, true);
-                FileInfo fi = new FileInfo(filename);
                 TempFileManager.GetInstance().AddTempFile(0,"LOCAL:" + streamID + ":" + target);
             }
             catch (Exception e)

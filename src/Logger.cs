@@ -172,7 +172,7 @@ namespace Restreamer
 
                             // logLength starts at 0 here, and the startup marker line is not
                             // counted toward the limit.
-                            writer = File.CreateText(SettingsHelper.GetInstance().GetDataDirectory() +logFileName);
+                            writer = File.CreateText(fileName);
                             writer.WriteLine("[...startup]");
                         }
                         catch (Exception ex)

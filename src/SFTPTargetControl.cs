@@ -23,7 +23,7 @@ namespace Restreamer
         {
             this.textBoxAddress.Text = GetSetting("/Settings/General/SFTPHost", "example.com");
             // int.Parse throws on a stored port value that is not a number.
-            this.numericUpDownPort.Value = (decimal)int.Parse(GetSetting("/Settings/General/SFTPPort", "22"));
+            this.numericUpDownPort.Value = int.Parse(GetSetting("/Settings/General/SFTPPort", "22"));
             this.textBoxUsername.Text = GetSetting("/Settings/General/SFTPUsername", "username");
             this.textBoxPassword.Text = GetSetting("/Settings/General/SFTPPassword", "password");
             this.textBoxDirectory.Text = GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
@@ -125,7 +125,6 @@ namespace Restreamer
             // An existing client is reused, and only the stream id is updated.
             if (sftp == null)
             {
-                Restreamer.SettingsHelper settings = SettingsHelper.GetInstance();
                 string host = GetSetting("/Settings/General/SFTPHost", "example.com");
                 int port = int.Parse(GetSetting("/Settings/General/SFTPPort", "22"));
                 string username = GetSetting("/Settings/General/SFTPUsername", "username");
@@ -309,7 +308,6 @@ namespace Restreamer
                 }
 
                 FileStream fs = File.OpenRead(filename);
-                int len = (int)fs.Length;
                 fs.Close();
                 // The caller owns the returned remote stream and must write to it and close it.
                 // The local file is opened only to check that it exists and can be read.
@@ -338,7 +336,6 @@ namespace Restreamer
                 {
                     Logger.Debug("Connection is gone. Attempting reconnect.");
 
-                    Restreamer.SettingsHelper settings = SettingsHelper.GetInstance();
                     string host = GetSetting("/Settings/General/SFTPHost", "www.somewhere.com");
                     int port = int.Parse(GetSetting("/Settings/General/SFTPPort", "22"));
                     string username = GetSetting("/Settings/General/SFTPUsername", "username");
@@ -346,7 +343,7 @@ namespace Restreamer
 
                     lock (this)
                     {
-                        this.uploadDirectory = settings.GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
+                        this.uploadDirectory = GetSetting("/Settings/General/SFTPDirectory", "/var/www/example.com/hls/");
 
                         if (this.uploadDirectory.StartsWith("/") && !this.uploadDirectory.EndsWith("/"))
                             this.uploadDirectory += "/";

@@ -80,7 +80,7 @@ namespace Restreamer
             checkBoxRenumberSegments.Checked = SettingsHelper.GetInstance().GetSetting("/Settings/General/RenumberSegments", false);
             numericUpDownSegmentCount.Value = SettingsHelper.GetInstance().GetSetting("/Settings/General/SegmentCount", 20);
 
-            labelVersion.Text = "v" + SettingsHelper.GetInstance().GetSetting("/Settings/Version/CurrentVersion", "1.0.0") ?? "";
+            labelVersion.Text = "v" + SettingsHelper.GetInstance().GetSetting("/Settings/Version/CurrentVersion", "1.0.0");
 
             string check2 = DecryptString(license, passphrase);
 

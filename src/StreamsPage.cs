@@ -151,8 +151,7 @@ namespace Restreamer
 								lastMetaLine = RemoveInvalidFileNameChars(line.Substring(line.IndexOf(',')+1).Replace(" ",""));
 							}
 						} else if (line.StartsWith("http") && line.Contains("m3u8")) {
-							string fullUrlPath = line;
-							sources.Add(new SourceStream(fullUrlPath, lastMetaLine.ToLower()+".m3u8", 0));
+							sources.Add(new SourceStream(line, lastMetaLine.ToLower()+".m3u8", 0));
 						}
 					}
 				}

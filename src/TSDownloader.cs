@@ -86,7 +86,6 @@ namespace Restreamer
 
 			while(!stopping) {
 				try {
-					WebClient client = new WebClient();
 					Uri uri = new Uri(source.url);
 					
 					HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(source.url);

@@ -28,12 +28,12 @@ namespace Restreamer
                 // compare equal.
                 String usrBuildDate = "0";
                 XmlNode usr_BuildDate = userSettings.SelectSingleNode("/Settings/Version/BuildDate");
-                if (usr_BuildDate != null) { usrBuildDate = (string)usr_BuildDate.InnerText; }
+                if (usr_BuildDate != null) { usrBuildDate = usr_BuildDate.InnerText; }
 
                 string currentVersion = masterConfig.SelectSingleNode("/Settings/Version/CurrentVersion").InnerText;
                 String currentBuildDate = "0";
                 XmlNode cur_BuildDate = masterConfig.SelectSingleNode("/Settings/Version/BuildDate");
-                if (cur_BuildDate != null) { currentBuildDate = (string)cur_BuildDate.InnerText; }                
+                if (cur_BuildDate != null) { currentBuildDate = cur_BuildDate.InnerText; }                
 
                 if (usrVersion != currentVersion || usrBuildDate != currentBuildDate)
                 {
