@@ -131,12 +131,12 @@ namespace Restreamer
 								ringBuffer.WriteBinary(temp, read);
 							}
 						
-							byte[] tp = new byte[188];
+							byte[] packet = new byte[188];
 							// Drains only whole 188-byte packets and leaves any partial packet for the
 							// next read, which keeps packet boundaries aligned.
 							while (ringBuffer.GetMaxReadSize()>=188) {
-								ringBuffer.ReadBinary(tp, 188);
-								segmenter.AddData(tp, 188);
+								ringBuffer.ReadBinary(packet, 188);
+								segmenter.AddData(packet, 188);
 							}
 							SetStatus("Running: "+segmenter.GetStatus());
 						

@@ -27,18 +27,17 @@ namespace Restreamer
                 // A missing BuildDate counts as "0" on both sides, so two files that both lack it
                 // compare equal.
                 String usrBuildDate = "0";
-                XmlNode usr_BuildDate = userSettings.SelectSingleNode("/Settings/Version/BuildDate");
-                if (usr_BuildDate != null) { usrBuildDate = usr_BuildDate.InnerText; }
+                XmlNode usrBuildDateNode = userSettings.SelectSingleNode("/Settings/Version/BuildDate");
+                if (usrBuildDateNode != null) { usrBuildDate = usrBuildDateNode.InnerText; }
 
                 string currentVersion = masterConfig.SelectSingleNode("/Settings/Version/CurrentVersion").InnerText;
                 String currentBuildDate = "0";
-                XmlNode cur_BuildDate = masterConfig.SelectSingleNode("/Settings/Version/BuildDate");
-                if (cur_BuildDate != null) { currentBuildDate = cur_BuildDate.InnerText; }                
+                XmlNode currentBuildDateNode = masterConfig.SelectSingleNode("/Settings/Version/BuildDate");
+                if (currentBuildDateNode != null) { currentBuildDate = currentBuildDateNode.InnerText; }                
 
                 if (usrVersion != currentVersion || usrBuildDate != currentBuildDate)
                 {
                     Logger.Info("Updating config.xml...");
-                    XmlDocument backingDocument = SettingsHelper.GetInstance().GetBackingDocument();
                     if (File.Exists(SettingsHelper.GetInstance().GetDataDirectory() + "Config.xml"))
                     {
                         if (File.Exists(SettingsHelper.GetInstance().GetDataDirectory() + "Config-old.xml"))
@@ -72,7 +71,7 @@ namespace Restreamer
                                 // name alone.
                                 if (attrName == "extensions") { attrMatch = ""; }
                             }
-                            XmlNode oldNode = backingDocument.SelectSingleNode("/Settings/" + sectionName + "/" + node.Name + attrMatch);
+                            XmlNode oldNode = userSettings.SelectSingleNode("/Settings/" + sectionName + "/" + node.Name + attrMatch);
                             if (oldNode != null)
                             {
                                 // Simple value nodes take over the old text only; anything with
@@ -88,9 +87,9 @@ namespace Restreamer
                                     Logger.Info("  migrating:/Setting/" + sectionName + "/" + node.Name);
                                     // ImportNode is needed because a node from another XmlDocument
                                     // cannot be inserted directly.
-                                    XmlNode oldNode2 = masterConfig.ImportNode(oldNode, true);
-                                    node.ParentNode.ReplaceChild(oldNode2, node);
-                                    Logger.Debug("  content: \r\n" + oldNode2.InnerXml);
+                                    XmlNode importedNode = masterConfig.ImportNode(oldNode, true);
+                                    node.ParentNode.ReplaceChild(importedNode, node);
+                                    Logger.Debug("  content: \r\n" + importedNode.InnerXml);
                                 }
                             }
                         }
