@@ -230,12 +230,12 @@ namespace Restreamer
                     rootRelative = this.uploadDirectory + rootRelative.Substring(2).Replace('\\', '/');
                 }
 
-                System.Collections.Generic.Stack<string> directories = new Stack<string>();
+                Stack<string> directories = new Stack<string>();
 
-                if(rootRelative.Contains("/") && rootRelative.Contains("/"))
+                if(rootRelative.Contains("/"))
                 {
                     // Walks parent folders from the deepest one up and stops once a folder is no
-                    // longer longer than uploadDirectory. With "/hls/" and "/hls/a/b/x.ts" it
+                    // longer than uploadDirectory. With "/hls/" and "/hls/a/b/x.ts" it
                     // pushes "/hls/a/b" and then "/hls/a", and stops at "/hls".
                     for(string s = rootRelative.Substring(0, rootRelative.LastIndexOf('/')); s.Length > this.uploadDirectory.Length; s = s.Substring(0, s.LastIndexOf('/')))
                     {

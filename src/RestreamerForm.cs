@@ -156,7 +156,7 @@ namespace Restreamer
         }
 
         /// <summary>
-        /// Settings are saved and the settings page is flushed before it is taken off screen.
+        /// Settings are saved, then the settings page is taken off screen and flushes its values.
         /// </summary>
         private void labelStreams_Click(object sender, EventArgs e)
         {
