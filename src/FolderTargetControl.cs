@@ -210,11 +210,14 @@ namespace Restreamer
                 List<string> templist = TempFileManager.GetInstance().GetTempFileList();
                 List<string> removelist = new List<string>();
 
-                foreach(string temp in templist)
+                lock (templist)
                 {
-                    if(temp.StartsWith("LOCAL:" + streamID))
+                    foreach(string temp in templist)
                     {
-                        removelist.Add(temp);
+                        if(temp.StartsWith("LOCAL:" + streamID))
+                        {
+                            removelist.Add(temp);
+                        }
                     }
                 }
 

@@ -24,7 +24,8 @@ namespace Restreamer
 
         public void RemoveFromTempFileList(string filename)
         {
-            tempFiles.Remove(filename);
+            lock (tempFiles)
+                tempFiles.Remove(filename);
         }
 
         /// <summary>
@@ -38,12 +39,16 @@ namespace Restreamer
         /// <summary>
         /// Deletes, through the given delete, each entry that starts with the prefix, passing the
         /// rest of the entry, and drops the entry once its file is deleted. The entries are copied
-        /// out first, because other streams' threads change the list meanwhile. A failed delete is
-        /// logged and the others still run.
+        /// out first under the lock, because other streams' threads change the list meanwhile, and
+        /// the deletes run outside it. A failed delete is logged and the others still run.
         /// </summary>
         public void DeleteTempFiles(string prefix, Action<string> delete)
         {
-            foreach (string filename in tempFiles.ToArray().Where(entry => entry.StartsWith(prefix)))
+            string[] entries;
+            lock (tempFiles)
+                entries = tempFiles.ToArray();
+
+            foreach (string filename in entries.Where(entry => entry.StartsWith(prefix)))
             {
                 try
                 {
@@ -62,7 +67,8 @@ namespace Restreamer
         /// </summary>
         public void AddTempFile(int index, string filename)
         {
-            tempFiles.Insert(index, filename);
+            lock (tempFiles)
+                tempFiles.Insert(index, filename);
         }
     }
 }

@@ -96,6 +96,29 @@ namespace Restreamer.Tests
         }
 
         [Fact]
+        public void StreamsPublishingToOneFolderAtOnceLeaveNoSegmentAfterStop()
+        {
+            string[] streams = { "eone", "etwo", "ethree" };
+            FolderTargetControl[] targets = streams.Select(stream => new FolderTargetControl()).ToArray();
+            System.Threading.Thread[] threads = streams.Select((stream, index) => new System.Threading.Thread(() =>
+            {
+                string reason;
+                targets[index].Start(stream, out reason);
+                for (int segment = 0; segment < 1000; segment++)
+                {
+                    File.WriteAllText(tempFolder + stream + segment + ".ts", "");
+                    targets[index].PublishSegment(tempFolder + stream + segment + ".ts");
+                    if (segment >= 20)
+                        targets[index].ExpireSegment(stream + (segment - 20) + ".ts");
+                }
+            })).ToArray();
+            Array.ForEach(threads, thread => thread.Start());
+            Array.ForEach(threads, thread => thread.Join());
+            Array.ForEach(targets, target => target.Stop());
+            Assert.Empty(Published(".ts"));
+        }
+
+        [Fact]
         public void SourceThatEndsWithAPartialPacketIsFetchedAgainInStep()
         {
             byte[] stream = File.ReadAllBytes(TransportStream.Value);
